@@ -38,9 +38,9 @@ namespace BoxingSchemaUpdater
                 string appdDirNameConvention = "appd_" + uidTruncated + "*";
 
                 // The whole archive is copied before anything is written, so the catch block can
-                // copy it back. The finally block always deletes this copy, whether the run
-                // succeeded or failed.
-                File.Copy(zipFile, zipFile + ".bak");
+                // copy it back. A backup left by an earlier run is overwritten. The finally block
+                // always deletes this copy, whether the run succeeded or failed.
+                File.Copy(zipFile, zipFile + ".bak", true);
                 using (ZipFile zip = ZipFile.Read(zipFile))
                 {
                     ZipEntry zipEntry = zip["doc.xml"];
@@ -96,10 +96,9 @@ namespace BoxingSchemaUpdater
                                                 // on every ".bak" in these folders.
                                                 if (UpdateTestData(dBoxMap, ref test_data))
                                                 {
-                                                    // File.Copy without overwrite throws if a ".bak"
-                                                    // already exists. The whole run then goes to the
-                                                    // catch block and is rolled back.
-                                                    File.Copy(file, file + ".bak");
+                                                    // A ".bak" left by an earlier run is overwritten,
+                                                    // so a rollback restores this run's copy.
+                                                    File.Copy(file, file + ".bak", true);
                                                     File.WriteAllText(file, test_data);
                                                 }
                                             }
@@ -121,7 +120,7 @@ namespace BoxingSchemaUpdater
                                             {
                                                 if (UpdateTestData(dBoxMap, ref appd_data))
                                                 {
-                                                    File.Copy(file, file + ".bak");
+                                                    File.Copy(file, file + ".bak", true);
                                                     File.WriteAllText(file, appd_data);
                                                 }
                                             }
@@ -147,6 +146,11 @@ namespace BoxingSchemaUpdater
                                     }
                                     zip.UpdateEntry("doc.xml", xml);
                                     bChanged = true;
+                                }
+                                else
+                                {
+                                    // The data files are already rewritten, so the run is rolled back.
+                                    throw new InvalidDataException("doc.xml could not be updated");
                                 }
                             }
 
@@ -381,8 +385,8 @@ namespace BoxingSchemaUpdater
         /// <summary>
         /// Builds the map from old refs to new refs. Only text, pdf417, int2of5, code39 and qrcode
         /// elements with a ref are considered. If anything throws, for example a duplicate ref
-        /// making Add fail or a page without a ref, the exception is swallowed and the entries
-        /// added so far are returned.
+        /// making Add fail or a page without a ref, the exception is swallowed and an empty
+        /// mapping is returned, so nothing is converted.
         /// </summary>
         private static Dictionary<string, string> GetBoxMapping(byte[] xml)
         {
@@ -505,6 +509,7 @@ namespace BoxingSchemaUpdater
                 }
                 catch
                 {
+                    mapping.Clear();
                 }
             }
 

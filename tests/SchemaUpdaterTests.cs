@@ -176,7 +176,7 @@ namespace BoxingSchemaUpdater.Tests
         }
 
         [Fact]
-        public void FailureAfterDataFilesWereWrittenRollsBack()
+        public void FailedRunsRollBackFromThisRunsBackups()
         {
             MakeArchive(zipFile, Password, "doc.xml", OldXml);
             using (ZipFile zip = ZipFile.Read(zipFile))
@@ -194,6 +194,29 @@ namespace BoxingSchemaUpdater.Tests
             Assert.Equal(original, File.ReadAllBytes(zipFile));
             Assert.Equal("I2_1=5", File.ReadAllText(data));
             Assert.Empty(Directory.GetFiles(dir, "*.bak", SearchOption.AllDirectories));
+
+            // doc.xml cannot be rewritten, because an old box already carries orig_ref.
+            string badDoc = Path.Combine(dir, "EFGH5678_form.zip");
+            MakeArchive(badDoc, null, "doc.xml", "<form><page ref=\"pg1\"><text ref=\"box1_1\" orig_ref=\"x\"/></page></form>");
+            string badData = WriteData("test_efgh", "I1_1=5");
+            original = File.ReadAllBytes(badDoc);
+
+            Assert.False(SchemaUpdater.Update(badDoc));
+
+            Assert.Equal(original, File.ReadAllBytes(badDoc));
+            Assert.Equal("I1_1=5", File.ReadAllText(badData));
+            Assert.Empty(Directory.GetFiles(dir, "*.bak", SearchOption.AllDirectories));
+
+            // Backups left by an earlier run are neither restored nor in the way.
+            MakeArchive(zipFile, null, "doc.xml", OldXml);
+            File.WriteAllText(zipFile + ".bak", "stale");
+            File.WriteAllText(data + ".bak", "stale");
+
+            Assert.True(SchemaUpdater.Update(zipFile));
+
+            Assert.Equal("box4", RefOf(XDocument.Parse(ReadEntry(zipFile, "doc.xml")), "int2of5", "box2_1"));
+            Assert.Equal("I4=5", File.ReadAllText(data));
+            Assert.Empty(Directory.GetFiles(dir, "*.bak", SearchOption.AllDirectories));
         }
 
         [Fact]
@@ -205,14 +228,19 @@ namespace BoxingSchemaUpdater.Tests
             MakeArchive(shortName, null, "doc.xml", OldXml);
             MakeArchive(noDoc, null, "doc.js", "box2_1");
             MakeArchive(noRefs, null, "doc.xml", "<form><page ref=\"pg1\"><text ref=\"box1\"/><text ref=\"box1_65535\"/></page></form>");
+            // A duplicate ref leaves no mapping at all, not one cut short.
+            string duplicate = Path.Combine(dir, "MNOP3456_form.zip");
+            MakeArchive(duplicate, null, "doc.xml", OldXml.Replace("<code39 ref=\"box2_2\"/>", "<code39 ref=\"box2_2\"/><text ref=\"box2_2\"/>"));
+            string data = WriteData("test_mnop", "I2_1=5");
 
-            foreach (string file in new[] { shortName, noDoc, noRefs })
+            foreach (string file in new[] { shortName, noDoc, noRefs, duplicate })
             {
                 byte[] original = File.ReadAllBytes(file);
                 Assert.False(SchemaUpdater.Update(file));
                 Assert.Equal(original, File.ReadAllBytes(file));
             }
-            Assert.Empty(Directory.GetFiles(dir, "*.bak"));
+            Assert.Equal("I2_1=5", File.ReadAllText(data));
+            Assert.Empty(Directory.GetFiles(dir, "*.bak", SearchOption.AllDirectories));
         }
     }
 }
