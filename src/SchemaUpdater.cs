@@ -93,7 +93,7 @@ namespace BoxingSchemaUpdater
                                             {
                                                 // A data file is backed up only when its text was
                                                 // actually rewritten. Restore and delete later act
-                                                // on every ".bak" in these folders.
+                                                // on every ".dat.bak" in these folders.
                                                 if (UpdateTestData(dBoxMap, ref test_data))
                                                 {
                                                     // A ".bak" left by an earlier run is overwritten,
@@ -272,7 +272,7 @@ namespace BoxingSchemaUpdater
                     {
                         if (Directory.Exists(testDir))
                         {
-                            foreach (string file in Directory.GetFiles(testDir, "*.bak"))
+                            foreach (string file in Directory.GetFiles(testDir, "*.dat.bak"))
                             {
                                 // Removing the last 4 characters strips ".bak", so "x.dat.bak" is
                                 // copied back over "x.dat".
@@ -295,7 +295,7 @@ namespace BoxingSchemaUpdater
                     {
                         if (Directory.Exists(appdDir))
                         {
-                            foreach (string file in Directory.GetFiles(appdDir, "*.bak"))
+                            foreach (string file in Directory.GetFiles(appdDir, "*.dat.bak"))
                             {
                                 File.Copy(file, file.Remove(file.Length - 4), true);
                             }
@@ -334,7 +334,7 @@ namespace BoxingSchemaUpdater
                     {
                         if (Directory.Exists(testDir))
                         {
-                            foreach (string file in Directory.GetFiles(testDir, "*.bak"))
+                            foreach (string file in Directory.GetFiles(testDir, "*.dat.bak"))
                             {
                                 File.Delete(file);
                             }
@@ -355,7 +355,7 @@ namespace BoxingSchemaUpdater
                     {
                         if (Directory.Exists(appdDir))
                         {
-                            foreach (string file in Directory.GetFiles(appdDir, "*.bak"))
+                            foreach (string file in Directory.GetFiles(appdDir, "*.dat.bak"))
                             {
                                 File.Delete(file);
                             }
@@ -716,7 +716,7 @@ namespace BoxingSchemaUpdater
 
             try
             {
-                string pattern = @"[I|O]\d+_\d+";
+                string pattern = @"[IO]\d+_\d+";
                 int matches = Regex.Matches(test_data, pattern).Count;
 
                 if (matches > 0)
@@ -737,7 +737,7 @@ namespace BoxingSchemaUpdater
 
             try
             {
-                string pattern = @"[I|O]\d+_\d+";
+                string pattern = @"[IO]\d+_\d+";
                 MatchCollection matches = Regex.Matches(test_data, pattern);
 
                 int lastIndex = 0;
