@@ -482,7 +482,7 @@ namespace BoxingSchemaUpdater
                                     {
                                         // The offset for the next page is the number given to the
                                         // highest box on this page, not a count of its boxes.
-                                        next_box_num = int.Parse((new_ref).Substring(3));
+                                        next_box_num = int.Parse(new_ref.Substring(3));
                                     }
                                 }
                             }
